@@ -414,11 +414,10 @@ namespace TelriDex
                 using (Process p = Process.Start(psi))
                 {
                     if (p == null) return "";
-                    string stdout = p.StandardOutput.ReadToEnd();
-                    // Stderr is drained only after stdout has hit end of stream, so a tool that
-                    // fills the stderr pipe first can block. The WaitForExit timeout below only
-                    // starts once both reads have returned.
-                    string stderr = p.StandardError.ReadToEnd();
+                    // Both pipes are drained in the background, so neither a full pipe nor a tool
+                    // that stalls with its output open can hold back the timeout below.
+                    var stdoutRead = p.StandardOutput.ReadToEndAsync();
+                    var stderrRead = p.StandardError.ReadToEndAsync();
                     // On timeout the process is killed and an empty string is returned, so callers
                     // treat a hung tool the same as a tool with no output.
                     if (!p.WaitForExit(20000))
@@ -427,6 +426,8 @@ namespace TelriDex
                         AppLog.Warn("RunTool timeout: " + exeName);
                         return "";
                     }
+                    string stdout = stdoutRead.Result;
+                    string stderr = stderrRead.Result;
                     // A nonzero exit is logged only when stderr has text, and stdout is still
                     // returned. Callers must therefore filter error lines themselves, as
                     // ParseUdids does.

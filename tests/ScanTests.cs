@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Xunit;
 using static TelriDex.Tests.Support;
@@ -20,6 +23,18 @@ namespace TelriDex.Tests
             var wifi = IosConnectionService.Scan(IosLinkMode.Wifi).Single();
             Assert.Equal(new object[] { WifiUdid, "iPad du salon", "iPad13,1", "16.7.2", "Wi-Fi", true },
                 new object[] { wifi.Udid, wifi.Name, wifi.ProductType, wifi.ProductVersion, wifi.Detail, wifi.Ready });
+
+            // A tool that stalls with its output open is killed after 20 s and counts as no output.
+            string nameTool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native", "idevicename.exe");
+            string script = File.ReadAllText(nameTool);
+            var watch = Stopwatch.StartNew();
+            try
+            {
+                File.WriteAllText(nameTool, "#!/bin/sh\nexec sleep 60\n");
+                Assert.Equal("iPad du salon", IosConnectionService.Scan(IosLinkMode.Wifi).Single().Name);
+            }
+            finally { File.WriteAllText(nameTool, script); }
+            Assert.InRange(watch.Elapsed.TotalSeconds, 19, 40);
         }
 
         [Fact]
