@@ -170,10 +170,9 @@ namespace TelriDex
             if (!String.IsNullOrEmpty(version))
                 info.ProductVersion = version;
 
-            // Ready is true whenever the UDID is non-empty, and Enrich has already returned
-            // earlier for an empty UDID. So on this path Ready always ends up true, even when
-            // every tool call returned nothing.
-            info.Ready = !String.IsNullOrEmpty(info.Name) || !String.IsNullOrEmpty(info.Udid);
+            // Ready needs an answer from the tools: a listed device that answers no query (not
+            // trusted yet) is not ready.
+            info.Ready = !String.IsNullOrEmpty(name) || !String.IsNullOrEmpty(product);
             // Scan paths preset Detail to "USB" or "Wi-Fi", so Summarize only runs for callers
             // that pass an info with an empty Detail.
             if (String.IsNullOrEmpty(info.Detail))
