@@ -129,8 +129,9 @@ namespace TelriDex
             };
             _lstDevices.SelectedIndexChanged += (s, e) =>
             {
-                // Item clicks switch the current device without a new scan.
-                if (_lstDevices.SelectedItem is DeviceItem d)
+                // Item clicks switch the current device without a new scan; a scan's own selection
+                // of the current device is skipped.
+                if (_lstDevices.SelectedItem is DeviceItem d && d.Info != _current)
                 {
                     _current = d.Info;
                     SetStatus("Appareil : " + DisplayName(_current) + " (" + _current.Detail + ")");
@@ -230,8 +231,8 @@ namespace TelriDex
                     {
                         IosDeviceInfo dev = dlg.SelectedDevice;
                         // SelectMode clears _current and starts a scan, so the chosen device is
-                        // assigned after it. A scan that finishes later may still replace it with
-                        // the first device found in that mode.
+                        // assigned after it. A scan that finishes later keeps it while it still
+                        // finds it, else takes the first device found in that mode.
                         SelectMode(dev.Mode, openBtSettings: false);
                         _current = dev;
                         SetStatus("Connecte (" + ModeLabel(dev.Mode) + ") : "
@@ -360,11 +361,12 @@ namespace TelriDex
             }
             else
             {
-                // The first device found is always the one selected; with several devices the user
-                // must pick another in the list. Setting SelectedIndex also fires
-                // SelectedIndexChanged, which logs a status with forceLog true.
-                _lstDevices.SelectedIndex = 0;
-                _current = found[0];
+                // The current device stays selected while the scan still finds it (same UDID and
+                // name), else the first device found is. _current is set first, so the
+                // SelectedIndexChanged that SelectedIndex fires sees no change and logs nothing.
+                int keep = _current == null ? -1 : found.FindIndex(d => d.Udid == _current.Udid && d.Name == _current.Name);
+                _current = found[Math.Max(keep, 0)];
+                _lstDevices.SelectedIndex = Math.Max(keep, 0);
                 string msg = "Connecte (" + ModeLabel(mode) + ") : " + DisplayName(_current)
                     + (string.IsNullOrEmpty(_current.Detail) ? "" : " - " + _current.Detail);
                 SetStatusQuiet(msg, forceLog);
