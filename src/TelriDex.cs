@@ -37,8 +37,10 @@ namespace TelriDex
             bool createdNew;
             // The "Global\" prefix makes the mutex visible across all sessions on the machine, so
             // a second user logged in at the same time is refused too. The field keeps the mutex
-            // alive until Release.
-            _mutex = new Mutex(true, MutexName, out createdNew);
+            // alive until Release. Another session's copy can deny this one access to its mutex;
+            // that too means a copy is already running.
+            try { _mutex = new Mutex(true, MutexName, out createdNew); }
+            catch (UnauthorizedAccessException) { createdNew = false; }
             // When the name already exists, the handle is still stored in _mutex but not owned, so
             // Release's ReleaseMutex throws and the empty catch absorbs it.
             if (!createdNew)
