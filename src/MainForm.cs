@@ -365,8 +365,9 @@ namespace TelriDex
                 // name), else the first device found is. _current is set first, so the
                 // SelectedIndexChanged that SelectedIndex fires sees no change and logs nothing.
                 int keep = _current == null ? -1 : found.FindIndex(d => d.Udid == _current.Udid && d.Name == _current.Name);
-                _current = found[Math.Max(keep, 0)];
-                _lstDevices.SelectedIndex = Math.Max(keep, 0);
+                if (keep < 0) keep = 0;
+                _current = found[keep];
+                _lstDevices.SelectedIndex = keep;
                 string msg = "Connecte (" + ModeLabel(mode) + ") : " + DisplayName(_current)
                     + (string.IsNullOrEmpty(_current.Detail) ? "" : " - " + _current.Detail);
                 SetStatusQuiet(msg, forceLog);

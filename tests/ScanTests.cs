@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -25,7 +24,7 @@ namespace TelriDex.Tests
                 new object[] { wifi.Udid, wifi.Name, wifi.ProductType, wifi.ProductVersion, wifi.Detail, wifi.Ready });
 
             // A tool that stalls with its output open is killed after 20 s and counts as no output.
-            string nameTool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native", "idevicename.exe");
+            string nameTool = Beside("native", "idevicename.exe");
             string script = File.ReadAllText(nameTool);
             var watch = Stopwatch.StartNew();
             try

@@ -20,7 +20,7 @@ namespace TelriDex.Tests
         public const string WifiLine = "wifi\t" + WifiUdid + "\tiPad du salon\tiPad13,1\t16.7.2";
         public const string BtIPhone = "iPhone de Marie\tBTHENUM\\{0000110E}_LOCALMFG&004C\\7&1A2B&0&A4C3F0112233\tBluetooth\tOK";
 
-        private static string Beside(string folder, string file)
+        public static string Beside(string folder, string file)
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder, file);
         }

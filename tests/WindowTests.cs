@@ -87,15 +87,16 @@ namespace TelriDex.Tests
 
                 // The 2.5 s rescans keep the user's pick and, once it is logged, add no journal line.
                 ListBox log = Get<ListBox>(open.Form, "_lstLog");
-                int lines = -1;
-                for (int tick = 1; tick <= 2; tick++)
+                Action rescan = () =>
                 {
                     Call(open.Form, "ApplyScanResult", IosLinkMode.Wifi, IosConnectionService.Scan(IosLinkMode.Wifi), null, false);
                     Assert.Equal(1, list.SelectedIndex);
                     Assert.Equal("iPad de Paul", open.Current.Name);
-                    if (tick == 2) Assert.Equal(lines, log.Items.Count);
-                    lines = log.Items.Count;
-                }
+                };
+                rescan();
+                int lines = log.Items.Count;
+                rescan();
+                Assert.Equal(lines, log.Items.Count);
 
                 WriteDevices(UsbLine);
                 PumpUntil(() => list.Items.Count == 0);
