@@ -1,5 +1,3 @@
-using System;
-
 namespace TelriDex
 {
     /// <summary>Mode de connexion vers l'appareil.</summary>
@@ -30,7 +28,5 @@ namespace TelriDex
         public string Detail;
         /// <summary>Appareil pret pour synchronisation.</summary>
         public bool Ready;
-
-        public IosDeviceInfo() { }
     }
 }
