@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
@@ -226,8 +227,7 @@ namespace TelriDex
             {
                 using (ConnectionDetectDialog dlg = new ConnectionDetectDialog())
                 {
-                    DialogResult dr = dlg.ShowDialog(this);
-                    if (dr == DialogResult.OK && dlg.SelectedDevice != null)
+                    if (dlg.ShowDialog(this) == DialogResult.OK && dlg.SelectedDevice != null)
                     {
                         IosDeviceInfo dev = dlg.SelectedDevice;
                         // SelectMode clears _current and starts a scan, so the chosen device is
@@ -313,7 +313,7 @@ namespace TelriDex
             var mode = _mode;
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                System.Collections.Generic.List<IosDeviceInfo> found = null;
+                List<IosDeviceInfo> found = null;
                 string err = null;
                 try
                 {
@@ -337,7 +337,7 @@ namespace TelriDex
             });
         }
 
-        private void ApplyScanResult(IosLinkMode mode, System.Collections.Generic.List<IosDeviceInfo> found, string err, bool forceLog)
+        private void ApplyScanResult(IosLinkMode mode, List<IosDeviceInfo> found, string err, bool forceLog)
         {
             // A result for a mode the user has already left is discarded, so a slow USB scan
             // cannot fill the list after a switch to Wi-Fi.
@@ -348,7 +348,7 @@ namespace TelriDex
                 SetStatus("Erreur scan " + ModeLabel(mode) + " : " + err);
                 return;
             }
-            if (found == null) found = new System.Collections.Generic.List<IosDeviceInfo>();
+            if (found == null) found = new List<IosDeviceInfo>();
             foreach (var dev in found)
                 _lstDevices.Items.Add(new DeviceItem(dev));
             if (found.Count == 0)
