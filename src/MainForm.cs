@@ -30,7 +30,6 @@ namespace TelriDex
         private int _scanBusy;
         private string _lastStatusLogged;
         private string _updateShownVersion;
-        private string _updateUrl;
         private readonly object _updateLock = new object();
         private int _updateAutoStarted;
         private const int UpdateLiveIntervalMs = 3000;
@@ -617,7 +616,6 @@ namespace TelriDex
                     bool newVersion = false;
                     lock (_updateLock)
                     {
-                        _updateUrl = url;
                         // A version counts as new only when it differs, case-insensitively, from
                         // the last one handled. The same remote version returned every 3 s
                         // therefore starts nothing after the first time.
